@@ -82,7 +82,8 @@ public class Tests : IDisposable
         form.Show();
         var program = (Button)form.Controls["buttonProgram"];
         program.PerformClick();
-        while (!program.Enabled) Application.DoEvents();
+        for (var end = DateTime.Now.AddSeconds(30); !program.Enabled && DateTime.Now < end; )
+            Application.DoEvents();
         Assert.Equal(100, ((ProgressBar)form.Controls["progressBar1"]).Value);
         Assert.Equal(1, boxes);
         // The segment record moves the last data to 0x1010; what no record wrote stays 0xFF.
