@@ -50,7 +50,7 @@ public class Tests : IDisposable
         string link = Path.Combine(dir, "link" + processes.Count);
         Run("socat", "pty,raw,echo=0,link=" + link + "d pty,raw,echo=0,link=" + link + "p");
         while (!File.Exists(link + "p")) Thread.Sleep(50);
-        Settings.Default["PortName"] = new FileInfo(link + "p").FullName;
+        Settings.Default["PortName"] = link + "p";
         return banner == null ? null : Run("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Device.exe ") + link + "d " + banner + " " + dir + "/flash " + flashSize);
     }
 
