@@ -41,7 +41,7 @@ namespace Boot_Loader
 
                         // The boot loader answers with "+" as its last character once it is ready
                         // to receive lines.
-                        if (Answer.Substring(Answer.Length - 1).CompareTo("+") != 0)
+                        if (!Answer.EndsWith("+"))
                         {
                             usb.Close();
                             MessageBox.Show("Error: Unable to invoke the boot loader!", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -64,7 +64,7 @@ namespace Boot_Loader
                         usb.WriteString(" ");
                         usb.ReadString(ref Answer, 32768);
                         
-                        if (Answer.Substring(Answer.Length-1).CompareTo("+")!=0)
+                        if (!Answer.EndsWith("+"))
                         {
                             usb.Close();
                             MessageBox.Show("Error: Unable to invoke the boot loader!", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -293,7 +293,7 @@ namespace Boot_Loader
                 usb.WriteString(GetHexLine(i));
 
                 // Update progress
-                int progNew = (i * 50) / MaxAddr;
+                int progNew = (i * 50) / Math.Max(MaxAddr, 1);
                 // Progress is only reported when the percentage changes, which limits UI updates
                 // to about 50 per pass.
                 if (progNew != progress)
@@ -329,7 +329,7 @@ namespace Boot_Loader
                 usb.WriteString(GetHexLine(i));
 
                 // Update progress
-                int progNew = (50) + ((i * 50) / MaxAddr);
+                int progNew = (50) + ((i * 50) / Math.Max(MaxAddr, 1));
                 if (progNew != progress)
                 {
                     bgw.ReportProgress(progNew);

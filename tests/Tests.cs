@@ -102,9 +102,17 @@ public class Tests : IDisposable
             Device(banner);
             Assert.True(new AVR().StartBootLoader(), banner);
         }
-        Device(null);
-        Assert.False(new AVR().StartBootLoader());
-        Assert.Equal(1, boxes);
+        // A far end that shows a banner, or none, and then answers nothing.
+        foreach (var banner in new[] { "WordClock 2 Command Interface\r\n", "\r\nATxmega boot loader\r\n", "" })
+        {
+            Device(null);
+            using (var device = new StreamWriter(Settings.Default.PortName.TrimEnd('p') + "d") { AutoFlush = true })
+            {
+                device.Write(banner);
+                Assert.False(new AVR().StartBootLoader(), banner);
+            }
+        }
+        Assert.Equal(3, boxes);
     }
 
     [Fact]
