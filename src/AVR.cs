@@ -207,7 +207,7 @@ namespace Boot_Loader
         {
             string Line = ":10";
             // The checksum starts with the byte count 0x10. Record type 00 adds nothing to it.
-            int i, Checksum = (1 << 4);
+            int i, Checksum = 0x10;
 
             // Lines are always sent as whole 16-byte blocks on a 16-byte boundary, so every
             // address from 0 to MaxAddr is covered.
@@ -329,7 +329,7 @@ namespace Boot_Loader
                 usb.WriteString(GetHexLine(i));
 
                 // Update progress
-                int progNew = (50) + ((i * 50) / Math.Max(MaxAddr, 1));
+                int progNew = 50 + (i * 50) / Math.Max(MaxAddr, 1);
                 if (progNew != progress)
                 {
                     bgw.ReportProgress(progNew);
